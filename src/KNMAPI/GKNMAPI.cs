@@ -157,11 +157,11 @@ namespace GKNMAPI
             double[] sortArray = (double[])doubleArray.Clone();
             Array.Sort(sortArray);
 
-            double max = sortArray[0];
-            double min = sortArray[doubleArray.Length - 1];
+            double min = sortArray[0];
+            double max = sortArray[doubleArray.Length - 1];
             for (int i = 0; i < doubleArray.Length; i++)
             {
-                doubleArray[i] = ((doubleArray[i] - max) * 255 / (min - max));
+                doubleArray[i] = ((doubleArray[i] - min) * 255 / (max - min));
                 if (doubleArray[i] == 0)
                 {
                     doubleArray[i] = 1;
@@ -170,19 +170,19 @@ namespace GKNMAPI
         }
 
         //將資料合理Mapping到0~255
-        private void colormapTrans(float[] doubleArray)
+        private void colormapTrans(float[] floatArray)
         {
-            float[] sortArray = (float[])doubleArray.Clone();
+            float[] sortArray = (float[])floatArray.Clone();
             Array.Sort(sortArray);
 
-            float max = sortArray[0];
-            float min = sortArray[doubleArray.Length - 1];
-            for (int i = 0; i < doubleArray.Length; i++)
+            float min = sortArray[0];
+            float max = sortArray[floatArray.Length - 1];
+            for (int i = 0; i < floatArray.Length; i++)
             {
-                doubleArray[i] = ((doubleArray[i] - max) * 255 / (min - max));
-                if (doubleArray[i] == 0)
+                floatArray[i] = ((floatArray[i] - min) * 255 / (max - min));
+                if (floatArray[i] == 0)
                 {
-                    doubleArray[i] = 1;
+                    floatArray[i] = 1;
                 }
             }
         }
